@@ -111,7 +111,7 @@ namespace LaunchUpdater
                         XmlNode xnDisabledValue = xnDisabled.FirstChild;
                         // The global switch is compared case-insensitively; the per-entry check
                         // further down compares against "True" exactly.
-                        if (xnDisabledValue.Value.ToLower() == "true")
+                        if (xnDisabledValue != null && xnDisabledValue.Value.ToLower() == "true")
                         {
                             // check for other apps using the xml autostart and warn
                             bool hit = false;
@@ -149,7 +149,7 @@ namespace LaunchUpdater
                     if (xnDisabled != null) // fix old install entry
                     {
                         xnDisabled = xnDisabled.SelectSingleNode("Disabled");
-                        if (xnDisabled != null && xnDisabled.FirstChild.Value == "True")
+                        if (xnDisabled != null && xnDisabled.FirstChild != null && xnDisabled.FirstChild.Value == "True")
                         {
                             xnDisabled.FirstChild.Value = "False";  // enable the entry
                         }
@@ -294,10 +294,12 @@ namespace LaunchUpdater
             XmlDocument xd = new XmlDocument();
             try
             {
-                XmlReader xr = XmlReader.Create(TargetName(), settings);
-                xd.Load(xr);
-                // Closing the reader releases the file before it is rewritten under the same name.
-                xr.Close();
+                // Disposing the reader releases the file before it is rewritten under the same name,
+                // and also when Load throws on a malformed file.
+                using (XmlReader xr = XmlReader.Create(TargetName(), settings))
+                {
+                    xd.Load(xr);
+                }
             }
             catch (FileNotFoundException)
             {
